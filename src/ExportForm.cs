@@ -1,0 +1,10 @@
+namespace ByRhinoView.Export;
+
+// Mesh tessellation density used for export.
+//   Fast    = coarse meshes, smallest file.
+//   Default = match Rhino's render mesh setting.
+//   Quality = fine meshes, largest file.
+internal enum MeshQuality { Fast = 0, Default = 1, Quality = 2 }
+
+// Long-side cap for exported texture images.
+internal enum EnvironmentSize { Original = 0, Small = 512, Medium = 1024, Large = 2048 }
