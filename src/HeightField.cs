@@ -1,7 +1,6 @@
 using System;
 using Rhino.DocObjects;
 using Rhino.Render;
-using Rhino.Render.ChangeQueue;
 
 namespace ByRhinoView.Export
 {
