@@ -1,0 +1,55 @@
+using System;
+using System.Linq;
+using System.Text.Json;
+using Rhino.Geometry;
+using Xunit;
+
+namespace ByRhinoView.Export.Tests
+{
+    public class GlbBuilderTests
+    {
+        static JsonElement Json(byte[] glb) =>
+            JsonDocument.Parse(new ReadOnlyMemory<byte>(glb, 20, (int)BitConverter.ToUInt32(glb, 12))).RootElement;
+
+        /// <summary>A strip of n quads: 2n + 2 vertices.</summary>
+        static Mesh Strip(int quads)
+        {
+            var m = new Mesh();
+            for (int i = 0; i <= quads; i++) { m.Vertices.Add(i, 0, 0); m.Vertices.Add(i, 1, 0); }
+            for (int i = 0; i < quads; i++) m.Faces.AddFace(2 * i, 2 * i + 2, 2 * i + 3, 2 * i + 1);
+            return m;
+        }
+
+        [Fact]
+        public void QuantizationStoresShortPositionsUnderADequantizationMatrix()
+        {
+            var quantized = new GlbBuilder(true);
+            quantized.AddRoot(quantized.AddNode("q", quantized.AddMesh(Strip(2), -1, false), null));
+            var q = Json(quantized.Build("t"));
+            Assert.Equal(5122, q.GetProperty("accessors")[0].GetProperty("componentType").GetInt32());
+            Assert.True(q.GetProperty("accessors")[0].GetProperty("normalized").GetBoolean());
+            Assert.Equal("KHR_mesh_quantization", q.GetProperty("extensionsRequired")[0].GetString());
+            Assert.True(q.GetProperty("nodes")[0].TryGetProperty("matrix", out _));
+
+            var plain = new GlbBuilder(false);
+            plain.AddRoot(plain.AddNode("p", plain.AddMesh(Strip(2), -1, false), null));
+            var p = Json(plain.Build("t"));
+            Assert.Equal(5126, p.GetProperty("accessors")[0].GetProperty("componentType").GetInt32());
+            Assert.False(p.TryGetProperty("extensionsUsed", out _));
+            Assert.False(p.GetProperty("nodes")[0].TryGetProperty("matrix", out _));
+        }
+
+        [Fact]
+        public void IndicesWidenTo32BitsPast65535Vertices()
+        {
+            var glb = new GlbBuilder(false);
+            int small = glb.AddMesh(Strip(32766), -1, false);   // 65534 vertices
+            int large = glb.AddMesh(Strip(32767), -1, false);   // 65536 vertices
+            var json = Json(glb.Build("t"));
+            int IndexType(int mesh) => json.GetProperty("accessors")[json.GetProperty("meshes")[mesh]
+                .GetProperty("primitives")[0].GetProperty("indices").GetInt32()].GetProperty("componentType").GetInt32();
+            Assert.Equal(5123, IndexType(small));
+            Assert.Equal(5125, IndexType(large));
+        }
+    }
+}
