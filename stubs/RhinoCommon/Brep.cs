@@ -250,18 +250,18 @@ namespace Rhino.Geometry
     {
       if (_edges != null) return;
       _edges = new List<SubDEdge>();
-      var byEnds = new Dictionary<(int, int), SubDEdge>();
+      // The control net's vertices are joined where they meet, as a welded net.
+      var byEnds = new Dictionary<(Point3f, Point3f), SubDEdge>();
       for (int fi = 0; fi < Net.Faces.Count; fi++)
       {
         var f = Net.Faces[fi];
         var idx = f.IsTriangle ? new[] { f.A, f.B, f.C } : new[] { f.A, f.B, f.C, f.D };
         for (int i = 0; i < idx.Length; i++)
         {
-          int a = idx[i], b = idx[(i + 1) % idx.Length];
-          var key = a < b ? (a, b) : (b, a);
+          var pa = Net.Vertices[idx[i]]; var pb = Net.Vertices[idx[(i + 1) % idx.Length]];
+          var key = byEnds.ContainsKey((pb, pa)) ? (pb, pa) : (pa, pb);
           if (!byEnds.TryGetValue(key, out var e))
           {
-            var pa = Net.Vertices[a]; var pb = Net.Vertices[b];
             e = new SubDEdge(new Line(new Point3d(pa.X, pa.Y, pa.Z), new Point3d(pb.X, pb.Y, pb.Z)));
             byEnds[key] = e;
             _edges.Add(e);
