@@ -4,6 +4,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using Rhino.Display;
 using Rhino.DocObjects;
 using Rhino.DocObjects.Tables;
@@ -81,13 +82,48 @@ namespace Rhino
   /// <summary>The host side of the console: lines and key presses from standard input.</summary>
   internal static class ConsoleHost
   {
+    const char ESCAPE = '\u001b';
+
+    /// <summary>Keys typed at the terminal while a command ran, kept for the next line read.</summary>
+    static readonly StringBuilder TypeAhead = new StringBuilder();
+
     /// <summary>
-    /// True when Escape is waiting at the console. Keys other than Escape stay queued for the
-    /// next line read, and nothing is waited for when no key was pressed.
+    /// True when Escape is waiting at the console. At a terminal the pressed keys are read
+    /// without echo, and any other key stays queued for the next line read; redirected input is
+    /// only peeked at, so a line meant for a dialog or a message box is left where it is.
     /// </summary>
     internal static bool EscapePressed()
     {
-      return false;
+      if (!Console.IsInputRedirected && ReferenceEquals(Console.In, Terminal))
+      {
+        bool escape = false;
+        while (Console.KeyAvailable)
+        {
+          var key = Console.ReadKey(true);
+          if (key.Key == ConsoleKey.Escape) escape = true;
+          else TypeAhead.Append(key.KeyChar);
+        }
+        return escape;
+      }
+      if (Console.In.Peek() != ESCAPE) return false;
+      Console.In.Read();
+      return true;
+    }
+
+    /// <summary>The terminal's reader, taken when the stand-in loads, before a host replaces it.</summary>
+    static System.IO.TextReader Terminal;
+
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void TakeTerminal() => Terminal = Console.IsInputRedirected ? null : Console.In;
+
+    /// <summary>The next line of input after the keys typed ahead; null at the end of input.</summary>
+    internal static string ReadLine()
+    {
+      var line = Console.In.ReadLine();
+      if (TypeAhead.Length == 0) return line;
+      line = TypeAhead + line;
+      TypeAhead.Clear();
+      return line;
     }
   }
 }
