@@ -24,6 +24,8 @@ namespace ByRhinoView.Example
       }
       bool scripted = args.Contains("--scripted");
 
+      // The host side: Rhino hosts the Eto platform the plug-in's dialog runs on.
+      new Eto.Forms.Application(new Eto.ConsolePlatform.Platform()).Attach();
       var plugIn = new ByRhinoViewExportPlugIn();
       var doc = ExampleDocument.Build();
       var options = new FileWriteOptions

@@ -16,21 +16,15 @@ namespace ByRhinoView.Export.Tests
             var doc = RhinoDoc.CreateHeadless(null);
             doc.Objects.Add(Mesh.CreateFromBox(new BoundingBox(new Point3d(0, 0, 0), new Point3d(1, 1, 1)), 1, 1, 1), new ObjectAttributes());
             var path = Host.TempFile(".rhv");
-            var input = Console.In;
-            Console.SetIn(new StringReader("\u001b"));
-            try
-            {
-                var (result, output) = Host.Export(Host.PlugIn(), doc, path);
-                Assert.Equal(WriteFileResult.Cancel, result);
-                Assert.Contains("[byRhinoView] Export cancelled.", output);
-                Assert.False(File.Exists(path));
+            var ((result, output), _) = Host.Console("\u001b", () => Host.Export(Host.PlugIn(), doc, path));
+            Assert.Equal(WriteFileResult.Cancel, result);
+            Assert.Contains("[byRhinoView] Export cancelled.", output);
+            Assert.False(File.Exists(path));
 
-                // The handler went with the cancelled export: the next one runs to the end.
-                var (again, _) = Host.Export(Host.PlugIn(), doc, path);
-                Assert.Equal(WriteFileResult.Success, again);
-                Assert.True(File.Exists(path));
-            }
-            finally { Console.SetIn(input); }
+            // The handler went with the cancelled export: the next one runs to the end.
+            var (again, _) = Host.Export(Host.PlugIn(), doc, path);
+            Assert.Equal(WriteFileResult.Success, again);
+            Assert.True(File.Exists(path));
         }
     }
 }

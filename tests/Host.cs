@@ -25,24 +25,33 @@ namespace ByRhinoView.Export.Tests
             // The settings file and the downloaded shell live under the profile.
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Profile);
             Environment.SetEnvironmentVariable("HOME", Profile);
+            // The host side: the Eto platform the dialog runs on.
+            new Eto.Forms.Application(new Eto.ConsolePlatform.Platform()).Attach();
         }
 
         public static string TempFile(string extension) =>
             Path.Combine(Directory.CreateDirectory(Path.Combine(Profile, "out")).FullName, Guid.NewGuid().ToString("N") + extension);
 
-        /// <summary>Exports as Rhino's Export command does; returns the result and what was printed.</summary>
+        /// <summary>
+        /// Exports as Rhino's Export command does, scripted or, given console input, through the
+        /// dialog; returns the result and what was printed.
+        /// </summary>
         public static (WriteFileResult Result, string Output) Export(ByRhinoViewExportPlugIn plugIn, RhinoDoc doc, string path,
-            bool scripted = true, bool selected = false)
+            string input = null, bool selected = false)
         {
-            var console = Console.Out;
+            var options = new FileWriteOptions { SuppressDialogBoxes = input == null, WriteSelectedObjectsOnly = selected };
+            return Console(input, () => plugIn.Export(path, doc, options));
+        }
+
+        /// <summary>Runs with the given standard input and returns what was printed.</summary>
+        public static (T Result, string Output) Console<T>(string input, Func<T> run)
+        {
+            var (stdin, stdout) = (System.Console.In, System.Console.Out);
             var output = new StringWriter();
-            Console.SetOut(output);
-            try
-            {
-                var options = new FileWriteOptions { SuppressDialogBoxes = scripted, WriteSelectedObjectsOnly = selected };
-                return (plugIn.Export(path, doc, options), output.ToString());
-            }
-            finally { Console.SetOut(console); }
+            System.Console.SetOut(output);
+            if (input != null) System.Console.SetIn(new StringReader(input));
+            try { return (run(), output.ToString()); }
+            finally { System.Console.SetOut(stdout); System.Console.SetIn(stdin); }
         }
 
         /// <summary>A fresh plug-in whose settings are the given saved options.</summary>

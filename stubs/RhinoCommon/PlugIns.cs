@@ -106,7 +106,8 @@ namespace Rhino.FileIO
 
   public class FileReference
   {
-    public FileReference(string fullPath, string relativePath) { FullPath = fullPath; RelativePath = relativePath; }
+    FileReference(string fullPath, string relativePath) { FullPath = fullPath; RelativePath = relativePath; }
+    public static FileReference CreateFromFullAndRelativePaths(string fullPath, string relativePath) => new FileReference(fullPath, relativePath);
     public string FullPath { get; }
     public string RelativePath { get; }
   }
