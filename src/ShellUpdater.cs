@@ -19,10 +19,28 @@ namespace ByRhinoView.Export
     static class ShellUpdater
     {
         /// <summary>
-        /// The published shell is fetched from this one address; TryFetch checks its size, marker
-        /// and version before anything is installed.
+        /// The shell is fetched from this one address: the published one, unless
+        /// BYRHINOVIEW_SHELL_URL names another. TryFetch checks its size, marker and version
+        /// before anything is installed.
         /// </summary>
-        const string SHELL_URL = "https://viewer.example/byRhinoView/viewer-shell.html";
+        const string PUBLISHED_SHELL_URL = "https://viewer.example/byRhinoView/viewer-shell.html";
+        /// <summary>
+        /// Read once when the class is first used, so later changes to the variable are not seen.
+        /// </summary>
+        static readonly string SHELL_URL = ReadShellUrl();
+
+        static string ReadShellUrl()
+        {
+            try
+            {
+                var raw = Environment.GetEnvironmentVariable("BYRHINOVIEW_SHELL_URL");
+                return string.IsNullOrEmpty(raw) ? PUBLISHED_SHELL_URL : raw;
+            }
+            catch
+            {
+                return PUBLISHED_SHELL_URL;
+            }
+        }
         /// <summary>
         /// Matches the first "byRhinoView v1.2.3" in the text, with one to four numeric parts.
         /// </summary>

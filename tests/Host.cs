@@ -18,6 +18,7 @@ namespace ByRhinoView.Export.Tests
     /// </summary>
     static class Host
     {
+        public static readonly int ShellPort;
         public static readonly string Profile = Path.Combine(Path.GetTempPath(), "byrhinoview-tests-" + Guid.NewGuid().ToString("N"));
 
         static Host()
@@ -25,6 +26,12 @@ namespace ByRhinoView.Export.Tests
             // The settings file and the downloaded shell live under the profile.
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Profile);
             Environment.SetEnvironmentVariable("HOME", Profile);
+            // The viewer update check asks a server of the tests' own on this machine.
+            var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            free.Start();
+            ShellPort = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            Environment.SetEnvironmentVariable("BYRHINOVIEW_SHELL_URL", $"http://127.0.0.1:{ShellPort}/viewer-shell.html");
             // The host side: the Eto platform the dialog runs on.
             new Eto.Forms.Application(new Eto.ConsolePlatform.Platform()).Attach();
         }

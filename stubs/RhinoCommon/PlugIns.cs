@@ -133,8 +133,25 @@ namespace Rhino.UI
 
   public static class Dialogs
   {
-    public static ShowMessageResult ShowMessage(string message, string title, ShowMessageButton buttons, ShowMessageIcon icon) =>
-      ShowMessageResult.None;
+    /// <summary>
+    /// Prints the box; a Yes/No box reads its answer from standard input ("y" or "n"; the end of
+    /// input answers No), an OK box answers OK.
+    /// </summary>
+    public static ShowMessageResult ShowMessage(string message, string title, ShowMessageButton buttons, ShowMessageIcon icon)
+    {
+      Console.Out.WriteLine();
+      Console.Out.WriteLine("== " + title + " ==");
+      Console.Out.WriteLine(message.Replace("\r\n", "\n"));
+      if (buttons != ShowMessageButton.YesNo) return ShowMessageResult.OK;
+      while (true)
+      {
+        Console.Out.Write("[y/n] > ");
+        var answer = ConsoleHost.ReadLine()?.Trim().ToLowerInvariant();
+        Console.Out.WriteLine();
+        if (answer == null || answer == "n" || answer == "no") return ShowMessageResult.No;
+        if (answer == "y" || answer == "yes") return ShowMessageResult.Yes;
+      }
+    }
   }
 
   public static class RhinoEtoApp
