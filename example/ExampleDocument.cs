@@ -1,6 +1,8 @@
 // The document the example exports: a small model holding each kind of object the exporter
 // handles, built as a Rhino user would through the document's tables.
+using System;
 using System.Drawing;
+using System.IO;
 using Rhino;
 using Rhino.Display;
 using Rhino.DocObjects;
@@ -14,6 +16,8 @@ namespace ByRhinoView.Example
     {
       var doc = RhinoDoc.CreateHeadless(null);
       doc.ModelUnitSystem = UnitSystem.Millimeters;
+      // As if opened from a file beside the example's textures folder.
+      doc.Path = Path.Combine(AppContext.BaseDirectory, "example.3dm");
 
       var building = new Layer { Name = "Building", Color = Color.FromArgb(200, 60, 40) };
       int buildingIndex = doc.Layers.Add(building);
@@ -28,6 +32,20 @@ namespace ByRhinoView.Example
       steel.PhysicallyBased.Roughness = 0.3;
       int steelIndex = doc.Materials.Add(steel);
 
+      // A textured material whose files were stored on another machine: they are found by their
+      // relative paths next to the document.
+      var brick = new Material { Name = "Glazed brick" };
+      brick.ToPhysicallyBased();
+      brick.PhysicallyBased.Metallic = 0.2;
+      Texture Map(string file) => new Texture
+      {
+        FileReference = Rhino.FileIO.FileReference.CreateFromFullAndRelativePaths("/projects/site/textures/" + file, "textures/" + file),
+      };
+      brick.SetTexture(Map("brick.png"), TextureType.Bitmap);
+      brick.SetTexture(Map("brick-bump.png"), TextureType.Bump);
+      brick.SetTexture(Map("brick-roughness.png"), TextureType.PBR_Roughness);
+      int brickIndex = doc.Materials.Add(brick);
+
       ObjectAttributes On(int layer, string name, int material = -1) => new ObjectAttributes
       {
         Name = name,
@@ -37,9 +55,10 @@ namespace ByRhinoView.Example
       };
 
       // Meshes: a box with a material and one with none, which falls back to its layer colour.
-      var boxAttrs = On(buildingIndex, "Clay box", clayIndex);
+      var boxAttrs = On(buildingIndex, "Brick box", brickIndex);
       boxAttrs.SetUserString("Room", "101");
       var box = doc.Objects.Add(Mesh.CreateFromBox(new BoundingBox(new Point3d(0, 0, 0), new Point3d(10, 6, 4)), 1, 1, 1), boxAttrs);
+      doc.Objects.FindId(box).RenderMaterial.SetParameter("bump-amount", 60.0);
       var plain = doc.Objects.Add(Mesh.CreateFromBox(new BoundingBox(new Point3d(12, 0, 0), new Point3d(15, 3, 3)), 1, 1, 1), On(wallsIndex, "Plain box"));
 
       // Breps, an extrusion, a planar surface and a SubD with one crease.
@@ -91,7 +110,12 @@ namespace ByRhinoView.Example
       doc.NamedViews.Add("Front door", view.ActiveViewport.Id);
       view.ActiveViewport.SetCameraLocations(new Point3d(10, 8, 2), new Point3d(40, -25, 30));
 
-      doc.RenderSettings.BackgroundStyle = BackgroundStyle.Gradient;
+      // A 2:1 Radiance sky as the background, turned by 30 degrees.
+      var sky = new Rhino.Render.RenderEnvironment(new Rhino.Render.RenderTexture(Path.Combine(AppContext.BaseDirectory, "textures", "sky.hdr")),
+        Rhino.Render.SimulatedEnvironment.BackgroundProjections.Spherical);
+      sky.SetParameter("rotation", 30.0);
+      doc.RenderSettings.Environments[Rhino.Render.RenderSettings.EnvironmentUsage.Background] = sky;
+      doc.RenderSettings.BackgroundStyle = BackgroundStyle.Environment;
       doc.RenderSettings.BackgroundColorTop = Color.FromArgb(90, 120, 170);
       doc.RenderSettings.BackgroundColorBottom = Color.FromArgb(230, 230, 235);
       doc.RenderSettings.GroundPlane.Enabled = true;
@@ -99,7 +123,7 @@ namespace ByRhinoView.Example
       doc.Lights.Sun.Azimuth = 135;
       doc.Lights.Sun.Altitude = 40;
 
-      // The plain box is hidden; the clay box and the outline are selected.
+      // The plain box is hidden; the brick box and the outline are selected.
       doc.Objects.Hide(plain, true);
       doc.Objects.Select(box);
       doc.Objects.Select(outline);

@@ -103,8 +103,15 @@ namespace Rhino.DocObjects
       return index >= 0 && index < doc.Materials.Count ? doc.Materials[index] : null;
     }
 
-    /// <summary>No render material is attached in the stand-in.</summary>
-    public RenderMaterial RenderMaterial => null;
+    /// <summary>The render material of the object's material; null when it has none.</summary>
+    public RenderMaterial RenderMaterial
+    {
+      get
+      {
+        var m = Document == null ? null : MaterialOf(Document, Attributes);
+        return m == null ? null : m.Render ??= new RenderMaterial(m, Document);
+      }
+    }
 
     Mesh[] _renderMeshes;
 
@@ -244,6 +251,7 @@ namespace Rhino.DocObjects
       Reflectivity = source.Reflectivity; Shine = source.Shine; ReflectionGlossiness = source.ReflectionGlossiness;
       IndexOfRefraction = source.IndexOfRefraction; FresnelReflections = source.FresnelReflections;
       RenderMaterialInstanceId = source.RenderMaterialInstanceId;
+      foreach (var kv in source._textures) _textures[kv.Key] = kv.Value;
       _pbr = source._pbr?.Copy();
     }
 
@@ -280,7 +288,11 @@ namespace Rhino.DocObjects
       };
     }
 
-    public Texture GetTexture(TextureType which) => null;
+    readonly Dictionary<TextureType, Texture> _textures = new Dictionary<TextureType, Texture>();
+    internal RenderMaterial Render;
+
+    public Texture GetTexture(TextureType which) => _textures.TryGetValue(which, out var t) ? t : null;
+    public bool SetTexture(Texture texture, TextureType which) { _textures[which] = texture; return true; }
   }
 
   public enum TextureType

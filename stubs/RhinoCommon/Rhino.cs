@@ -61,7 +61,7 @@ namespace Rhino
 
     public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Millimeters;
     public double ModelAbsoluteTolerance { get; set; } = 0.001;
-    /// <summary>Where the document was saved; null until then.</summary>
+    /// <summary>Where the document was saved or opened from (set by the host); null until then.</summary>
     public string Path { get; internal set; }
 
     public ObjectTable Objects { get; }

@@ -1,0 +1,107 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using Rhino;
+using Rhino.DocObjects;
+using Rhino.FileIO;
+using Rhino.Geometry;
+using Rhino.Render;
+using Xunit;
+
+namespace ByRhinoView.Export.Tests
+{
+    public class MaterialTextureTests
+    {
+        /// <summary>A document saved in a folder of its own, with a textured box per material.</summary>
+        sealed class Scene
+        {
+            public readonly RhinoDoc Doc = RhinoDoc.CreateHeadless(null);
+            public readonly string Folder = Directory.CreateDirectory(Path.Combine(Host.Profile, "doc-" + Guid.NewGuid().ToString("N"))).FullName;
+            public Scene() { Doc.Path = Path.Combine(Folder, "model.3dm"); }
+
+            public byte[] Png(string name, Func<int, int, byte> grey, int size = 16, bool normal = false)
+            {
+                var rgb = new byte[size * size * 3];
+                for (int y = 0; y < size; y++)
+                    for (int x = 0; x < size; x++)
+                    {
+                        int i = (y * size + x) * 3;
+                        rgb[i] = rgb[i + 1] = normal ? (byte)128 : grey(x, y);
+                        rgb[i + 2] = normal ? (byte)255 : grey(x, y);
+                    }
+                var bytes = PngImage.Encode(rgb, size, size);
+                File.WriteAllBytes(Path.Combine(Folder, name), bytes);
+                return bytes;
+            }
+
+            public static Texture Map(string full, string relative = null) =>
+                new Texture { FileReference = FileReference.CreateFromFullAndRelativePaths(full, relative) };
+
+            public RhinoObject Box(string name, Material material)
+            {
+                int index = Doc.Materials.Add(material);
+                var id = Doc.Objects.Add(Mesh.CreateFromBox(new BoundingBox(new Point3d(0, 0, 0), new Point3d(1, 1, 1)), 1, 1, 1),
+                    new ObjectAttributes { Name = name, MaterialIndex = index, MaterialSource = ObjectMaterialSource.MaterialFromObject });
+                return Doc.Objects.FindId(id);
+            }
+
+            public RenderEnvironment Sky(int width, int height, SimulatedEnvironment.BackgroundProjections projection, object rotation)
+            {
+                var sky = RadianceImage.Create(width, height);
+                for (int i = 0; i < sky.Rgb.Length; i++) sky.Rgb[i] = 0.5f;
+                var path = Path.Combine(Folder, "sky.hdr");
+                File.WriteAllBytes(path, sky.Encode());
+                var env = new RenderEnvironment(new RenderTexture(path), projection);
+                if (rotation != null) env.SetParameter("rotation", rotation);
+                Doc.RenderSettings.Environments[RenderSettings.EnvironmentUsage.Background] = env;
+                Doc.RenderSettings.BackgroundStyle = Rhino.Display.BackgroundStyle.Environment;
+                return env;
+            }
+
+            public Session Export() => Host.ExportSession(Doc, s => s.SetBool("IncludeEnvironment", true));
+        }
+
+        static JsonElement MaterialOf(Session s, string node) =>
+            s.Gltf.GetProperty("materials")[s.Primitive(s.Node(node)).GetProperty("material").GetInt32()];
+
+        static byte[] Image(Session s, JsonElement textureInfo)
+        {
+            var texture = s.Gltf.GetProperty("textures")[textureInfo.GetProperty("index").GetInt32()];
+            var image = s.Gltf.GetProperty("images")[texture.GetProperty("source").GetInt32()];
+            var view = s.Gltf.GetProperty("bufferViews")[image.GetProperty("bufferView").GetInt32()];
+            return s.Bin.AsSpan(view.GetProperty("byteOffset").GetInt32(), view.GetProperty("byteLength").GetInt32()).ToArray();
+        }
+
+        [Fact]
+        public void TexturesAndTheEnvironmentAreEmbedded()
+        {
+            var scene = new Scene();
+            var baseColour = scene.Png("brick.png", (x, y) => (byte)(x * 16));
+            scene.Png("bump.png", (x, y) => (byte)(x % 4 < 2 ? 40 : 220));
+            scene.Png("rough.png", (x, y) => (byte)(y * 16));
+            var brick = new Material { Name = "Brick" };
+            brick.ToPhysicallyBased();
+            brick.PhysicallyBased.Metallic = 0.5;
+            brick.SetTexture(Scene.Map("/elsewhere/brick.png", "brick.png"), TextureType.Bitmap);
+            brick.SetTexture(Scene.Map("/elsewhere/bump.png", "bump.png"), TextureType.Bump);
+            brick.SetTexture(Scene.Map("/elsewhere/rough.png", "rough.png"), TextureType.PBR_Roughness);
+            scene.Box("Wall", brick);
+            scene.Sky(64, 32, SimulatedEnvironment.BackgroundProjections.Spherical, 30.0);
+
+            var s = scene.Export();
+
+            var material = MaterialOf(s, "Wall");
+            var pbr = material.GetProperty("pbrMetallicRoughness");
+            Assert.Equal(baseColour, Image(s, pbr.GetProperty("baseColorTexture")));
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, Image(s, material.GetProperty("normalTexture"))[..4]);
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, Image(s, pbr.GetProperty("metallicRoughnessTexture"))[..4]);
+            var hdr = RadianceImage.Decode(Convert.FromBase64String(s.Meta.GetProperty("customHdrData").GetString()));
+            Assert.Equal(new[] { 1024, 512 }, new[] { hdr.Width, hdr.Height });
+            Assert.Equal(210, s.Meta.GetProperty("settings").GetProperty("hdrRotation").GetInt32());
+            Assert.Equal("hdr", s.Meta.GetProperty("settings").GetProperty("bgType").GetString());
+            Assert.Contains("1 height map(s) baked to normals", s.Output);
+            Assert.Contains("1 roughness/metallic packed", s.Output);
+        }
+    }
+}
