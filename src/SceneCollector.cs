@@ -1550,7 +1550,7 @@ namespace ByRhinoView.Export
 
         int BaseColorTexture(Material mat)
         {
-            foreach (var tt in new[] { TextureType.Bitmap, TextureType.Bitmap, TextureType.Bitmap })
+            foreach (var tt in new[] { TextureType.Bitmap })
             {
                 int ti = TextureIndex(mat, tt);
                 if (ti >= 0) return ti;

@@ -103,5 +103,104 @@ namespace ByRhinoView.Export.Tests
             Assert.Contains("1 height map(s) baked to normals", s.Output);
             Assert.Contains("1 roughness/metallic packed", s.Output);
         }
+    
+        [Fact]
+        public void TexturesAreFoundByPathThenDocumentFolderThenNameAndAMissingOneCountsOnce()
+        {
+            var scene = new Scene();
+            var exporter = new TextureExporter(scene.Doc, 2048);
+            var atFull = scene.Png("full.png", (x, y) => 10);
+            var byRelative = scene.Png("relative.png", (x, y) => 20);
+            Directory.CreateDirectory(Path.Combine(scene.Folder, "maps"));
+            var nested = PngImage.Encode(new byte[12], 2, 2);
+            File.WriteAllBytes(Path.Combine(scene.Folder, "maps", "nested.png"), nested);
+
+            Assert.Equal(atFull, exporter.Resolve(Scene.Map(Path.Combine(scene.Folder, "full.png"), "relative.png")).Bytes);
+            Assert.Equal(nested, exporter.Resolve(Scene.Map("/gone/nested.png", "maps/nested.png")).Bytes);
+            Assert.Equal(byRelative, exporter.Resolve(Scene.Map("C:\\gone\\relative.png")).Bytes);
+
+            var missing = new Material { Name = "Missing" };
+            missing.SetTexture(Scene.Map("/gone/none.png", "none.png"), TextureType.Bitmap);
+            scene.Box("A", missing);
+            scene.Doc.Objects.Add(Mesh.CreateFromBox(new BoundingBox(new Point3d(2, 0, 0), new Point3d(3, 1, 1)), 1, 1, 1),
+                new ObjectAttributes { Name = "B", MaterialIndex = 0, MaterialSource = ObjectMaterialSource.MaterialFromObject });
+            var s = scene.Export();
+            Assert.Contains("texture not found, exporting untextured: none.png", s.Output);
+            Assert.Contains("Note: 1 texture(s) could not be read", s.Output);
+        }
+
+        [Fact]
+        public void NormalMapsPassThroughWithTheirAmountAsAPercentage()
+        {
+            var scene = new Scene();
+            var normals = scene.Png("normal.png", null, normal: true);
+            Material Bumped(string name)
+            {
+                var m = new Material { Name = name };
+                m.SetTexture(Scene.Map(Path.Combine(scene.Folder, "normal.png")), TextureType.Bump);
+                return m;
+            }
+            scene.Box("Half", Bumped("Half")).RenderMaterial.SetParameter("bump-amount", 50.0);
+            scene.Box("Full", Bumped("Full")).RenderMaterial.SetParameter("bump-amount", 1.2);
+
+            var s = scene.Export();
+
+            var half = MaterialOf(s, "Half").GetProperty("normalTexture");
+            Assert.Equal(normals, Image(s, half));
+            Assert.Equal(0.5, half.GetProperty("scale").GetDouble());
+            Assert.False(MaterialOf(s, "Full").GetProperty("normalTexture").TryGetProperty("scale", out _));
+        }
+
+        [Fact]
+        public void ALoneRoughnessMapOnANonMetalIsUsedAsItIs()
+        {
+            var scene = new Scene();
+            var rough = scene.Png("rough.png", (x, y) => (byte)(x * 10));
+            var matte = new Material { Name = "Matte" };
+            matte.SetTexture(Scene.Map(Path.Combine(scene.Folder, "rough.png")), TextureType.PBR_Roughness);
+            scene.Box("Matte", matte);
+
+            var s = scene.Export();
+
+            var pbr = MaterialOf(s, "Matte").GetProperty("pbrMetallicRoughness");
+            Assert.Equal(rough, Image(s, pbr.GetProperty("metallicRoughnessTexture")));
+            Assert.Equal(1.0, pbr.GetProperty("roughnessFactor").GetDouble());
+            Assert.Equal(0.0, pbr.GetProperty("metallicFactor").GetDouble());
+            Assert.DoesNotContain("packed", s.Output);
+        }
+
+        [Fact]
+        public void OnlyASphericalOrTwoToOneEnvironmentIsEmbedded()
+        {
+            var wide = new Scene();
+            wide.Sky(60, 40, SimulatedEnvironment.BackgroundProjections.Automatic, null);
+            var s = wide.Export();
+            Assert.Equal(JsonValueKind.Null, s.Meta.GetProperty("customHdrData").ValueKind);
+            Assert.Contains("environment image is 60x40 (1.50:1)", s.Output);
+
+            var planar = new Scene();
+            planar.Sky(64, 32, SimulatedEnvironment.BackgroundProjections.Planar, null);
+            s = planar.Export();
+            Assert.Equal(JsonValueKind.Null, s.Meta.GetProperty("customHdrData").ValueKind);
+            Assert.Contains("environment uses Planar projection", s.Output);
+
+            var automatic = new Scene();
+            automatic.Sky(64, 32, SimulatedEnvironment.BackgroundProjections.Automatic, null);
+            Assert.Equal(JsonValueKind.String, automatic.Export().Meta.GetProperty("customHdrData").ValueKind);
+        }
+
+        [Fact]
+        public void RotationIsReadInRadiansOrDegrees()
+        {
+            int Rotation(object value)
+            {
+                var scene = new Scene();
+                scene.Sky(64, 32, SimulatedEnvironment.BackgroundProjections.Spherical, value);
+                return scene.Export().Meta.GetProperty("settings").GetProperty("hdrRotation").GetInt32();
+            }
+            Assert.Equal(270, Rotation(Math.PI / 2));
+            Assert.Equal(270, Rotation(90.0));
+            Assert.Equal(150, Rotation("0, 0, -30"));
+        }
     }
 }
