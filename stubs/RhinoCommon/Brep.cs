@@ -23,16 +23,8 @@ namespace Rhino.Geometry
       return b;
     }
 
-    public static Brep CreateFromBox(BoundingBox box)
-    {
-      var a = box.Min; var c = box.Max;
-      Point3d P(int i) => new Point3d((i & 1) == 0 ? a.X : c.X, (i & 2) == 0 ? a.Y : c.Y, (i & 4) == 0 ? a.Z : c.Z);
-      int[][] quads = { new[] { 0, 2, 3, 1 }, new[] { 4, 5, 7, 6 }, new[] { 0, 1, 5, 4 },
-                        new[] { 1, 3, 7, 5 }, new[] { 3, 2, 6, 7 }, new[] { 2, 0, 4, 6 } };
-      return FromPolygons(quads.Select(q => q.Select(P)));
-    }
+    public static Brep CreateFromBox(BoundingBox box) => FromPolygons(Planar.BoxSides(box));
 
-    public BrepFaceList Faces { get { Build(); return new BrepFaceList(_faces); } }
     public BrepEdgeList Edges { get { Build(); return new BrepEdgeList(_edges); } }
     public BrepTrimList Trims { get { Build(); return new BrepTrimList(_trims); } }
 
@@ -80,13 +72,8 @@ namespace Rhino.Geometry
 
     internal BrepFace(Polyline polygon)
     {
-      // Newell's normal of the polygon; the plane's X axis runs along its first side.
-      var n = Vector3d.Zero;
-      for (int i = 0; i < polygon.Count; i++)
-      {
-        var p = polygon[i]; var q = polygon[(i + 1) % polygon.Count];
-        n += new Vector3d((p.Y - q.Y) * (p.Z + q.Z), (p.Z - q.Z) * (p.X + q.X), (p.X - q.X) * (p.Y + q.Y));
-      }
+      // The plane's X axis runs along the polygon's first side.
+      var n = Planar.Normal(polygon);
       var x = polygon[1] - polygon[0];
       _plane = new Plane(polygon[0], x, Vector3d.CrossProduct(n, x));
     }
@@ -138,20 +125,10 @@ namespace Rhino.Geometry
     }
   }
 
-  public class BrepFaceList : IEnumerable<BrepFace>
-  {
-    readonly List<BrepFace> _list;
-    internal BrepFaceList(List<BrepFace> list) { _list = list; }
-    public int Count => _list.Count;
-    public IEnumerator<BrepFace> GetEnumerator() => _list.GetEnumerator();
-    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-  }
-
   public class BrepEdgeList : IEnumerable<BrepEdge>
   {
     readonly List<BrepEdge> _list;
     internal BrepEdgeList(List<BrepEdge> list) { _list = list; }
-    public int Count => _list.Count;
     public IEnumerator<BrepEdge> GetEnumerator() => _list.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
   }
@@ -160,7 +137,6 @@ namespace Rhino.Geometry
   {
     readonly List<BrepTrim> _list;
     internal BrepTrimList(List<BrepTrim> list) { _list = list; }
-    public int Count => _list.Count;
     public BrepTrim this[int index] => _list[index];
   }
 
@@ -196,7 +172,8 @@ namespace Rhino.Geometry
       var pts = new Polyline(planarCurve.Points);
       if (pts.Count > 1 && pts[0].DistanceTo(pts[pts.Count - 1]) < 1e-12) pts.RemoveAt(pts.Count - 1);
       if (pts.Count < 3) return null;
-      var n = new BrepFace(pts).NormalAt(0, 0);
+      var n = Planar.Normal(pts);
+      n.Unitize();
       return new Extrusion { _profile = pts, _path = n * height, _capped = cap };
     }
 
@@ -204,7 +181,7 @@ namespace Rhino.Geometry
     public Brep ToBrep()
     {
       var prof = new Polyline(_profile);
-      if (_path * new BrepFace(prof).NormalAt(0, 0) < 0) prof.Reverse();
+      if (_path * Planar.Normal(prof) < 0) prof.Reverse();
       var top = new Polyline(prof.Select(p => p + _path));
       var faces = new List<IEnumerable<Point3d>>();
       for (int i = 0; i < prof.Count; i++)
@@ -255,7 +232,7 @@ namespace Rhino.Geometry
       for (int fi = 0; fi < Net.Faces.Count; fi++)
       {
         var f = Net.Faces[fi];
-        var idx = f.IsTriangle ? new[] { f.A, f.B, f.C } : new[] { f.A, f.B, f.C, f.D };
+        var idx = f.Corners;
         for (int i = 0; i < idx.Length; i++)
         {
           var pa = Net.Vertices[idx[i]]; var pb = Net.Vertices[idx[(i + 1) % idx.Length]];
@@ -295,7 +272,6 @@ namespace Rhino.Geometry
   {
     readonly List<SubDEdge> _list;
     internal SubDEdgeList(List<SubDEdge> list) { _list = list; }
-    public int Count => _list.Count;
     public SubDEdge this[int index] => _list[index];
 
     public int SetEdgeTags(IEnumerable<SubDEdge> edges, SubDEdgeTag edgeTag)

@@ -32,7 +32,6 @@ namespace Rhino.Display
         .Select(n => new DisplayModeDescription { EnglishName = n }).ToArray();
 
     public string EnglishName { get; private set; }
-    public static DisplayModeDescription[] GetDisplayModes() => (DisplayModeDescription[])Modes.Clone();
     public static DisplayModeDescription FindByName(string englishName) =>
       Modes.FirstOrDefault(m => string.Equals(m.EnglishName, englishName, StringComparison.OrdinalIgnoreCase));
   }
@@ -44,17 +43,15 @@ namespace Rhino.Display
   {
     internal RhinoView(string title, DefinedViewportProjection projection)
     {
-      ActiveViewport = new RhinoViewport { Name = title };
+      ActiveViewport = new RhinoViewport();
       if (projection != DefinedViewportProjection.Perspective) ActiveViewport.ChangeToParallelProjection(true);
     }
     public RhinoViewport ActiveViewport { get; }
-    public RhinoViewport MainViewport => ActiveViewport;
   }
 
   public class RhinoViewport
   {
     public Guid Id { get; } = Guid.NewGuid();
-    public string Name { get; set; }
     public DisplayModeDescription DisplayMode { get; set; } = DisplayModeDescription.FindByName("Wireframe");
     public Point3d CameraLocation { get; private set; } = new Point3d(0, -10, 10);
     public Point3d CameraTarget { get; private set; } = Point3d.Origin;
@@ -69,6 +66,5 @@ namespace Rhino.Display
     }
 
     public bool ChangeToParallelProjection(bool symmetricFrustum) { IsParallelProjection = true; return true; }
-    public bool ChangeToPerspectiveProjection(bool symmetricFrustum, double lensLength) { IsParallelProjection = false; return true; }
   }
 }

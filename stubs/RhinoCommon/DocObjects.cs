@@ -68,8 +68,6 @@ namespace Rhino.DocObjects
 
     public Guid Id { get; internal set; } = Guid.NewGuid();
     public ObjectAttributes Attributes { get; set; }
-    public bool IsDeleted => Deleted;
-    public bool IsReference => Reference;
 
     /// <summary>
     /// The object's geometry. Rhino copies document geometry before a caller can change it; the
@@ -89,8 +87,6 @@ namespace Rhino.DocObjects
       AnnotationBase => ObjectType.Annotation,
       _ => ObjectType.None,
     };
-
-    public int IsSelected(bool checkSubObjects) => Selected ? 2 : 0;
 
     /// <summary>The material from the object's material source; null when it has none.</summary>
     public Material GetMaterial(bool frontMaterial) => Document == null ? null : MaterialOf(Document, Attributes);
@@ -215,7 +211,6 @@ namespace Rhino.DocObjects
   public class DimensionStyle
   {
     public Guid Id { get; } = Guid.NewGuid();
-    public string Name { get; set; } = "Default";
     public double DimensionScale { get; set; } = 1.0;
   }
 
@@ -321,13 +316,11 @@ namespace Rhino.DocObjects
       CameraUp = rhinoViewport.CameraUp;
       IsParallelProjection = rhinoViewport.IsParallelProjection;
     }
-    public Point3d CameraLocation { get; private set; }
-    public Point3d TargetPoint { get; set; }
-    public Vector3d CameraUp { get; private set; }
-    public bool IsParallelProjection { get; private set; }
+    public Point3d CameraLocation { get; }
+    public Point3d TargetPoint { get; }
+    public Vector3d CameraUp { get; }
+    public bool IsParallelProjection { get; }
     public Vector3d CameraDirection => TargetPoint - CameraLocation;
-    public bool SetCameraLocation(Point3d location) { CameraLocation = location; return true; }
-    public bool SetCameraUp(Vector3d up) { CameraUp = up; return true; }
   }
 
   public class ViewInfo

@@ -151,29 +151,6 @@ namespace Rhino.Geometry
       return t;
     }
 
-    public static Transform Translation(Vector3d motion) => Translation(motion.X, motion.Y, motion.Z);
-
-    public static Transform Scale(Point3d anchor, double factor)
-    {
-      var t = Identity;
-      t[0, 0] = t[1, 1] = t[2, 2] = factor;
-      t[0, 3] = anchor.X * (1 - factor); t[1, 3] = anchor.Y * (1 - factor); t[2, 3] = anchor.Z * (1 - factor);
-      return t;
-    }
-
-    /// <summary>Rotation by an angle in radians about an axis through a centre.</summary>
-    public static Transform Rotation(double angleRadians, Vector3d rotationAxis, Point3d rotationCenter)
-    {
-      var a = rotationAxis; a.Unitize();
-      double c = Math.Cos(angleRadians), s = Math.Sin(angleRadians), k = 1 - c;
-      var r = Identity;
-      r[0, 0] = c + a.X * a.X * k; r[0, 1] = a.X * a.Y * k - a.Z * s; r[0, 2] = a.X * a.Z * k + a.Y * s;
-      r[1, 0] = a.Y * a.X * k + a.Z * s; r[1, 1] = c + a.Y * a.Y * k; r[1, 2] = a.Y * a.Z * k - a.X * s;
-      r[2, 0] = a.Z * a.X * k - a.Y * s; r[2, 1] = a.Z * a.Y * k + a.X * s; r[2, 2] = c + a.Z * a.Z * k;
-      var o = new Vector3d(rotationCenter.X, rotationCenter.Y, rotationCenter.Z);
-      return Translation(o) * r * Translation(o * -1);
-    }
-
     public bool IsIdentity
     {
       get

@@ -12,7 +12,32 @@ namespace Rhino.Geometry
     public MeshFace(int a, int b, int c) { A = a; B = b; C = c; D = c; }
     public MeshFace(int a, int b, int c, int d) { A = a; B = b; C = c; D = d; }
     public bool IsTriangle => C == D;
-    public bool IsQuad => C != D;
+    internal int[] Corners => IsTriangle ? new[] { A, B, C } : new[] { A, B, C, D };
+  }
+
+  static class Planar
+  {
+    /// <summary>The six sides of a box, each counter-clockwise about its outward side.</summary>
+    internal static Point3d[][] BoxSides(BoundingBox box)
+    {
+      var a = box.Min; var b = box.Max;
+      Point3d P(int i) => new Point3d((i & 1) == 0 ? a.X : b.X, (i & 2) == 0 ? a.Y : b.Y, (i & 4) == 0 ? a.Z : b.Z);
+      int[][] quads = { new[] { 0, 2, 3, 1 }, new[] { 4, 5, 7, 6 }, new[] { 0, 1, 5, 4 },
+                        new[] { 1, 3, 7, 5 }, new[] { 3, 2, 6, 7 }, new[] { 2, 0, 4, 6 } };
+      return Array.ConvertAll(quads, q => Array.ConvertAll(q, P));
+    }
+
+    /// <summary>Newell's normal of a polygon: its direction follows the winding, its length twice the area.</summary>
+    internal static Vector3d Normal(IReadOnlyList<Point3d> polygon)
+    {
+      var n = Vector3d.Zero;
+      for (int i = 0; i < polygon.Count; i++)
+      {
+        var p = polygon[i]; var q = polygon[(i + 1) % polygon.Count];
+        n += new Vector3d((p.Y - q.Y) * (p.Z + q.Z), (p.Z - q.Z) * (p.X + q.X), (p.X - q.X) * (p.Y + q.Y));
+      }
+      return n;
+    }
   }
 
   public class Mesh : GeometryBase
@@ -39,14 +64,10 @@ namespace Rhino.Geometry
     public static Mesh CreateFromBox(BoundingBox box, int xCount, int yCount, int zCount)
     {
       var m = new Mesh();
-      var a = box.Min; var b = box.Max;
-      Point3d P(int i) => new Point3d((i & 1) == 0 ? a.X : b.X, (i & 2) == 0 ? a.Y : b.Y, (i & 4) == 0 ? a.Z : b.Z);
-      int[][] quads = { new[] { 0, 2, 3, 1 }, new[] { 4, 5, 7, 6 }, new[] { 0, 1, 5, 4 },
-                        new[] { 1, 3, 7, 5 }, new[] { 3, 2, 6, 7 }, new[] { 2, 0, 4, 6 } };
-      foreach (var q in quads)
+      foreach (var side in Planar.BoxSides(box))
       {
         int s = m.Vertices.Count;
-        foreach (var i in q) m.Vertices.Add(P(i));
+        foreach (var p in side) m.Vertices.Add(p);
         m.TextureCoordinates.Add(0, 0); m.TextureCoordinates.Add(1, 0);
         m.TextureCoordinates.Add(1, 1); m.TextureCoordinates.Add(0, 1);
         m.Faces.AddFace(s, s + 1, s + 2, s + 3);
@@ -141,7 +162,7 @@ namespace Rhino.Geometry
         var edges = new Dictionary<(Point3f, Point3f), int>();
         foreach (var f in F)
         {
-          var idx = f.IsTriangle ? new[] { f.A, f.B, f.C } : new[] { f.A, f.B, f.C, f.D };
+          var idx = f.Corners;
           for (int i = 0; i < idx.Length; i++)
           {
             var p = V[idx[i]]; var q = V[idx[(i + 1) % idx.Length]];
@@ -165,7 +186,7 @@ namespace Rhino.Geometry
     }
   }
 
-  public class MeshVertexList : IEnumerable<Point3f>
+  public class MeshVertexList
   {
     readonly Mesh _m;
     internal MeshVertexList(Mesh m) { _m = m; }
@@ -173,8 +194,6 @@ namespace Rhino.Geometry
     public Point3f this[int index] { get => _m.V[index]; set => _m.V[index] = value; }
     public int Add(double x, double y, double z) { _m.V.Add(new Point3f((float)x, (float)y, (float)z)); return _m.V.Count - 1; }
     public int Add(Point3d vertex) => Add(vertex.X, vertex.Y, vertex.Z);
-    public IEnumerator<Point3f> GetEnumerator() => _m.V.GetEnumerator();
-    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
   }
 
   public class MeshFaceList
@@ -217,13 +236,8 @@ namespace Rhino.Geometry
       var sums = new Vector3d[_m.V.Count];
       foreach (var f in _m.F)
       {
-        var corners = f.IsTriangle ? new[] { f.A, f.B, f.C } : new[] { f.A, f.B, f.C, f.D };
-        var n = Vector3d.Zero;
-        for (int i = 0; i < corners.Length; i++)
-        {
-          var p = _m.V[corners[i]]; var q = _m.V[corners[(i + 1) % corners.Length]];
-          n += new Vector3d((p.Y - q.Y) * (p.Z + q.Z), (p.Z - q.Z) * (p.X + q.X), (p.X - q.X) * (p.Y + q.Y));
-        }
+        var corners = f.Corners;
+        var n = Planar.Normal(Array.ConvertAll(corners, c => new Point3d(_m.V[c].X, _m.V[c].Y, _m.V[c].Z)));
         foreach (var c in corners) sums[c] += n;
       }
       _m.N.Clear();

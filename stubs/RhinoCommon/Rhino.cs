@@ -130,7 +130,7 @@ namespace Rhino
 
 namespace Rhino.DocObjects.Tables
 {
-  public class ObjectTable : IEnumerable<RhinoObject>
+  public class ObjectTable
   {
     readonly RhinoDoc _doc;
     readonly List<RhinoObject> _objects = new List<RhinoObject>();
@@ -176,14 +176,6 @@ namespace Rhino.DocObjects.Tables
       return true;
     }
 
-    public bool Delete(Guid objectId, bool quiet)
-    {
-      var o = FindId(objectId);
-      if (o == null) return false;
-      o.Deleted = true; o.Selected = false;
-      return true;
-    }
-
     public IEnumerable<RhinoObject> GetSelectedObjects(bool includeLights, bool includeGrips) =>
       _objects.Where(o => o.Selected && !o.Deleted).ToList();
 
@@ -207,9 +199,6 @@ namespace Rhino.DocObjects.Tables
       }
       return list;
     }
-
-    public IEnumerator<RhinoObject> GetEnumerator() => _objects.Where(o => !o.Deleted).GetEnumerator();
-    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
   }
 
   public class LayerTable : IEnumerable<Layer>
@@ -227,13 +216,6 @@ namespace Rhino.DocObjects.Tables
       layer.Document = _doc;
       _layers.Add(layer);
       return layer.Index;
-    }
-
-    public bool Delete(int layerIndex, bool quiet)
-    {
-      if (layerIndex < 0 || layerIndex >= _layers.Count) return false;
-      _layers[layerIndex].IsDeleted = true;
-      return true;
     }
 
     public Layer FindId(Guid layerId) => _layers.FirstOrDefault(l => l.Id == layerId);
@@ -260,7 +242,6 @@ namespace Rhino.DocObjects.Tables
     readonly List<ViewInfo> _views = new List<ViewInfo>();
     readonly ViewTable _docViews;
     internal NamedViewTable(ViewTable docViews) { _docViews = docViews; }
-    public int Count => _views.Count;
 
     /// <summary>Saves the camera of a view's viewport under a name.</summary>
     public int Add(string name, Guid viewportId)
@@ -303,7 +284,6 @@ namespace Rhino.DocObjects.Tables
     readonly List<InstanceDefinition> _defs = new List<InstanceDefinition>();
     internal InstanceDefinitionTable(RhinoDoc doc) { _doc = doc; }
 
-    public int Count => _defs.Count;
     public InstanceDefinition this[int index] => _defs[index];
 
     /// <summary>A block of the given geometry, moved so that the base point is its origin.</summary>
