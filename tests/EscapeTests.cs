@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using Rhino;
 using Rhino.DocObjects;
-using Rhino.Geometry;
 using Rhino.PlugIns;
 using Xunit;
 
@@ -14,7 +13,7 @@ namespace ByRhinoView.Export.Tests
         public void EscapeAtTheConsoleCancelsTheExportAndLeavesNoFile()
         {
             var doc = RhinoDoc.CreateHeadless(null);
-            doc.Objects.Add(Mesh.CreateFromBox(new BoundingBox(new Point3d(0, 0, 0), new Point3d(1, 1, 1)), 1, 1, 1), new ObjectAttributes());
+            doc.Objects.Add(Host.Box(), new ObjectAttributes());
             var path = Host.TempFile(".rhv");
             var ((result, output), _) = Host.Console("\u001b", () => Host.Export(Host.PlugIn(), doc, path));
             Assert.Equal(WriteFileResult.Cancel, result);

@@ -18,7 +18,7 @@ namespace ByRhinoView.Export.Tests
         {
             var doc = RhinoDoc.CreateHeadless(null);
             doc.Objects.Add(new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(1, 0, 0) }), new ObjectAttributes { Name = "Curve" });
-            doc.Objects.Add(Mesh.CreateFromBox(new BoundingBox(new Point3d(0, 0, 0), new Point3d(1, 1, 1)), 1, 1, 1), new ObjectAttributes { Name = "Box" });
+            doc.Objects.Add(Host.Box(), new ObjectAttributes { Name = "Box" });
             return doc;
         }
 

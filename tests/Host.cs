@@ -36,6 +36,10 @@ namespace ByRhinoView.Export.Tests
             new Eto.Forms.Application(new Eto.ConsolePlatform.Platform()).Attach();
         }
 
+        /// <summary>A unit mesh box whose corner stands at (x, 0, 0).</summary>
+        public static Rhino.Geometry.Mesh Box(double x = 0) => Rhino.Geometry.Mesh.CreateFromBox(
+            new Rhino.Geometry.BoundingBox(new Rhino.Geometry.Point3d(x, 0, 0), new Rhino.Geometry.Point3d(x + 1, 1, 1)), 1, 1, 1);
+
         public static string TempFile(string extension) =>
             Path.Combine(Directory.CreateDirectory(Path.Combine(Profile, "out")).FullName, Guid.NewGuid().ToString("N") + extension);
 

@@ -9,7 +9,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using Rhino;
 using Rhino.DocObjects;
-using Rhino.Geometry;
 using Rhino.PlugIns;
 using Xunit;
 
@@ -20,7 +19,7 @@ namespace ByRhinoView.Export.Tests
         static RhinoDoc Doc()
         {
             var doc = RhinoDoc.CreateHeadless(null);
-            doc.Objects.Add(Mesh.CreateFromBox(new BoundingBox(new Point3d(0, 0, 0), new Point3d(1, 1, 1)), 1, 1, 1), new ObjectAttributes { Name = "Box" });
+            doc.Objects.Add(Host.Box(), new ObjectAttributes { Name = "Box" });
             return doc;
         }
 

@@ -41,7 +41,7 @@ namespace ByRhinoView.Export.Tests
             public RhinoObject Box(string name, Material material)
             {
                 int index = Doc.Materials.Add(material);
-                var id = Doc.Objects.Add(Mesh.CreateFromBox(new BoundingBox(new Point3d(0, 0, 0), new Point3d(1, 1, 1)), 1, 1, 1),
+                var id = Doc.Objects.Add(Host.Box(),
                     new ObjectAttributes { Name = name, MaterialIndex = index, MaterialSource = ObjectMaterialSource.MaterialFromObject });
                 return Doc.Objects.FindId(id);
             }
@@ -122,7 +122,7 @@ namespace ByRhinoView.Export.Tests
             var missing = new Material { Name = "Missing" };
             missing.SetTexture(Scene.Map("/gone/none.png", "none.png"), TextureType.Bitmap);
             scene.Box("A", missing);
-            scene.Doc.Objects.Add(Mesh.CreateFromBox(new BoundingBox(new Point3d(2, 0, 0), new Point3d(3, 1, 1)), 1, 1, 1),
+            scene.Doc.Objects.Add(Host.Box(2),
                 new ObjectAttributes { Name = "B", MaterialIndex = 0, MaterialSource = ObjectMaterialSource.MaterialFromObject });
             var s = scene.Export();
             Assert.Contains("texture not found, exporting untextured: none.png", s.Output);

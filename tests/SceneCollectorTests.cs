@@ -11,8 +11,6 @@ namespace ByRhinoView.Export.Tests
 {
     public class SceneCollectorTests
     {
-        static Mesh Box(double x) => Mesh.CreateFromBox(new BoundingBox(new Point3d(x, 0, 0), new Point3d(x + 1, 1, 1)), 1, 1, 1);
-
         static ObjectAttributes Attrs(string name, int material = -1, int layer = 0) => new ObjectAttributes
         {
             Name = name,
@@ -25,9 +23,9 @@ namespace ByRhinoView.Export.Tests
         public void ScopeTakesTheSelectionOrEveryHiddenAndLockedObject()
         {
             var doc = RhinoDoc.CreateHeadless(null);
-            var shown = doc.Objects.Add(Box(0), Attrs("Shown"));
-            var hidden = doc.Objects.Add(Box(2), Attrs("Hidden"));
-            var locked = doc.Objects.Add(Box(4), Attrs("Locked"));
+            var shown = doc.Objects.Add(Host.Box(0), Attrs("Shown"));
+            var hidden = doc.Objects.Add(Host.Box(2), Attrs("Hidden"));
+            var locked = doc.Objects.Add(Host.Box(4), Attrs("Locked"));
             doc.Objects.Hide(hidden, true);
             doc.Objects.Lock(locked, true);
             doc.Objects.Select(shown);
@@ -46,9 +44,9 @@ namespace ByRhinoView.Export.Tests
             var doc = RhinoDoc.CreateHeadless(null);
             int other = doc.Layers.Add(new Layer { Name = "Other" });
             int clay = doc.Materials.Add(new Material { Name = "Clay" });
-            doc.Objects.Add(Box(0), Attrs("A", clay));
-            doc.Objects.Add(Box(2), Attrs("B", clay));
-            doc.Objects.Add(Box(4), Attrs("C", clay, other));
+            doc.Objects.Add(Host.Box(0), Attrs("A", clay));
+            doc.Objects.Add(Host.Box(2), Attrs("B", clay));
+            doc.Objects.Add(Host.Box(4), Attrs("C", clay, other));
 
             var perObject = Host.ExportSession(doc);
             Assert.Equal(3, perObject.Gltf.GetProperty("meshes").GetArrayLength());
@@ -66,7 +64,7 @@ namespace ByRhinoView.Export.Tests
         public void BlockInstancesNestTheirTransforms()
         {
             var doc = RhinoDoc.CreateHeadless(null);
-            int inner = doc.InstanceDefinitions.Add("Inner", "", Point3d.Origin, new GeometryBase[] { Box(0) }, new[] { Attrs("Leaf") });
+            int inner = doc.InstanceDefinitions.Add("Inner", "", Point3d.Origin, new GeometryBase[] { Host.Box(0) }, new[] { Attrs("Leaf") });
             int outer = doc.InstanceDefinitions.Add("Outer", "", Point3d.Origin,
                 new GeometryBase[] { new InstanceReferenceGeometry(doc.InstanceDefinitions[inner].Id, Transform.Translation(0, 5, 0)) }, null);
             var outerId = doc.InstanceDefinitions[outer].Id;
@@ -95,9 +93,9 @@ namespace ByRhinoView.Export.Tests
             steel.ToPhysicallyBased();
             steel.PhysicallyBased.Metallic = 1.0;
             int steelIndex = doc.Materials.Add(steel);
-            doc.Objects.Add(Box(0), Attrs("Metal", steelIndex));
-            doc.Objects.Add(Box(2), Attrs("Plain1", -1, red));
-            doc.Objects.Add(Box(4), Attrs("Plain2", -1, red));
+            doc.Objects.Add(Host.Box(0), Attrs("Metal", steelIndex));
+            doc.Objects.Add(Host.Box(2), Attrs("Plain1", -1, red));
+            doc.Objects.Add(Host.Box(4), Attrs("Plain2", -1, red));
 
             var s = Host.ExportSession(doc);
 

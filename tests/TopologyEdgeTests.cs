@@ -59,7 +59,7 @@ namespace ByRhinoView.Export.Tests
         [Fact]
         public void SubDCreasesReadOneEightyAndSmoothEdgesZero()
         {
-            var subd = SubD.CreateFromMesh(Mesh.CreateFromBox(new BoundingBox(new Point3d(0, 0, 0), new Point3d(1, 1, 1)), 1, 1, 1));
+            var subd = SubD.CreateFromMesh(Host.Box());
             subd.Edges.SetEdgeTags(new[] { subd.Edges[0] }, SubDEdgeTag.Crease);
             var s = Export(subd);
             var angles = SegmentAngles(s, s.Node("Part"));
