@@ -411,7 +411,7 @@ namespace ByRhinoView.Export
                 int ei = -1;
                 if (bucket.EdgePolylines.Count > 0)
                     ei = _glb.AddLineSegments(bucket.EdgePolylines, -1, bucket.EdgeAngles);
-                if (ei >= 0) EdgeObjectCount++;
+                if (ei >= 0) { EdgeObjectCount++; foreach (var pl in bucket.EdgePolylines) EdgePointCount += pl.Count; }
 
                 var extras = new Dictionary<string, object>
                 {
@@ -562,6 +562,7 @@ namespace ByRhinoView.Export
                         // The edge lines hang under the merged mesh node as a child.
                         edges = new List<int> { _glb.AddEdgeChildNode(em, mi) };
                         EdgeObjectCount++;
+                        foreach (var pl in b.EdgePolylines) EdgePointCount += pl.Count;
                         TrianglesWithEdges += b.Triangles;
                     }
                 }

@@ -89,6 +89,8 @@ namespace ByRhinoView.Export.Tests
             var s = Host.ExportSession(doc, st => { EdgesOn(st); st.SetBool("MergeByMaterial", true); });
 
             Assert.Equal(24, SegmentAngles(s, s.Node("merged")).Length);
+            // Two points a segment, as in the merged edge child.
+            Assert.Contains("edges: 1 objects, 48 points", s.Output);
         }
 
         [Fact]
