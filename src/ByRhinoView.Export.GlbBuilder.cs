@@ -235,7 +235,7 @@ namespace ByRhinoView.Export
                 // In quantized mode the positions are stored in the -1..1 box space. The dequant
                 // transform is kept per mesh, and AddNode folds it into the node matrix.
                 attributes["POSITION"] = WriteQuantizedPositions(m, vcount, out dequant);
-                attributes["NORMAL"] = WriteQuantizedNormals(m, vcount);
+                attributes["NORMAL"] = WriteQuantizedNormals(m, vcount, dequant);
                 usedQuant = true;
             }
             else
@@ -369,7 +369,7 @@ namespace ByRhinoView.Export
             return AddAccessor(bv, SHORT, vcount, "VEC3", min, max, normalized: true);
         }
 
-        private int WriteQuantizedNormals(Mesh m, int vcount)
+        private int WriteQuantizedNormals(Mesh m, int vcount, Transform dequant)
         {
             // BYTE normalized normals with a 4-byte aligned stride (3 bytes + 1 pad).
             int view = BeginView();
@@ -377,10 +377,15 @@ namespace ByRhinoView.Export
             {
                 for (int i = 0; i < vcount; i++)
                 {
+                    // The node's dequant scale reaches normals as its inverse, so they are stored
+                    // pre-scaled by it and unitized.
                     var n = m.Normals[i];
-                    bw.Write(Quantize8(n.X));
-                    bw.Write(Quantize8(n.Y));
-                    bw.Write(Quantize8(n.Z));
+                    double nx = n.X * dequant[0, 0], ny = n.Y * dequant[1, 1], nz = n.Z * dequant[2, 2];
+                    double len = Math.Sqrt(nx * nx + ny * ny + nz * nz);
+                    if (len > 0) { nx /= len; ny /= len; nz /= len; }
+                    bw.Write(Quantize8(nx));
+                    bw.Write(Quantize8(ny));
+                    bw.Write(Quantize8(nz));
                     bw.Write((sbyte)0);
                 }
             }

@@ -31,6 +31,22 @@ namespace ByRhinoView.Export.Tests
             Assert.Equal("KHR_mesh_quantization", q.GetProperty("extensionsRequired")[0].GetString());
             Assert.True(q.GetProperty("nodes")[0].TryGetProperty("matrix", out _));
 
+            // A ramp rising 1 in 10 is scaled (5, 0.5, 0.5) by its node; its normal must still
+            // come out as (-1, 0, 10) once the viewer applies the scale's inverse.
+            var ramp = new Mesh();
+            ramp.Vertices.Add(0, 0, 0); ramp.Vertices.Add(10, 0, 1); ramp.Vertices.Add(10, 1, 1); ramp.Vertices.Add(0, 1, 0);
+            ramp.Faces.AddFace(0, 1, 2, 3);
+            var sloped = new GlbBuilder(true);
+            sloped.AddRoot(sloped.AddNode("r", sloped.AddMesh(ramp, -1, false), null));
+            var glb = sloped.Build("t");
+            var r = Json(glb);
+            var normal = r.GetProperty("meshes")[0].GetProperty("primitives")[0].GetProperty("attributes").GetProperty("NORMAL").GetInt32();
+            int at = 28 + (int)BitConverter.ToUInt32(glb, 12) + r.GetProperty("bufferViews")[r.GetProperty("accessors")[normal]
+                .GetProperty("bufferView").GetInt32()].GetProperty("byteOffset").GetInt32();
+            var matrix = r.GetProperty("nodes")[0].GetProperty("matrix");
+            double nx = (sbyte)glb[at] / matrix[0].GetDouble(), nz = (sbyte)glb[at + 2] / matrix[10].GetDouble();
+            Assert.Equal(-0.1, Math.Round(nx / nz, 2));
+
             var plain = new GlbBuilder(false);
             plain.AddRoot(plain.AddNode("p", plain.AddMesh(Strip(2), -1, false), null));
             var p = Json(plain.Build("t"));
