@@ -80,6 +80,8 @@ public class ByRhinoViewExportPlugIn : FileExportPlugIn
         }
 
         var stopwatch = Stopwatch.StartNew();
+        // Set once the file itself is written; a file already at the path is kept until then.
+        bool writing = false;
         try
         {
             RhinoApp.SetCommandPrompt("Exporting byRhinoView session… (Esc to cancel)");
@@ -99,6 +101,7 @@ public class ByRhinoViewExportPlugIn : FileExportPlugIn
             // both containers carry identical scene data.
             var rhv = RhvWriter.BuildBuffer(glbBytes, scene, doc, PluginVersion, opts);
 
+            writing = true;
             if (opts.HtmlPackage)
             {
                 RhinoApp.SetCommandPrompt(!string.IsNullOrEmpty(opts.Password)
@@ -120,14 +123,14 @@ public class ByRhinoViewExportPlugIn : FileExportPlugIn
             RhinoApp.WriteLine("[byRhinoView] Export cancelled.");
             // Any file the writer had already begun is removed, so a half-written export is not
             // left behind.
-            TryDeletePartial(filename);
+            if (writing) TryDeletePartial(filename);
             return WriteFileResult.Cancel;
         }
         catch (Exception ex)
         {
             RhinoApp.WriteLine("[byRhinoView] Export failed: " + ex.Message);
             RhinoApp.WriteLine(ex.StackTrace ?? string.Empty);
-            TryDeletePartial(filename);
+            if (writing) TryDeletePartial(filename);
             return WriteFileResult.Failure;
         }
         finally

@@ -24,6 +24,10 @@ namespace ByRhinoView.Export.Tests
             var (again, _) = Host.Export(Host.PlugIn(), doc, path);
             Assert.Equal(WriteFileResult.Success, again);
             Assert.True(File.Exists(path));
+
+            // Escape before anything is written keeps the file already at the path.
+            Host.Console("\u001b", () => Host.Export(Host.PlugIn(), doc, path));
+            Assert.True(File.Exists(path));
         }
     }
 }
