@@ -189,7 +189,6 @@ namespace ByRhinoView.Export
                 if (vp == null) continue;
 
                 var loc = vp.CameraLocation;
-                var target = vp.TargetPoint;
                 var dir = vp.CameraDirection;
 
                 double[] up;
@@ -215,7 +214,7 @@ namespace ByRhinoView.Export
                     name = string.IsNullOrEmpty(nv.Name) ? "Named View" : nv.Name,
                     position = new double[] { loc.X, loc.Y, loc.Z },
                     up = up,
-                    direction = new double[] { target.X, target.Y, target.Z },
+                    direction = new double[] { dir.X, dir.Y, dir.Z },
                 });
             }
         }

@@ -39,6 +39,8 @@ namespace ByRhinoView.Export.Tests
             Assert.Equal("Gate", annotations[0].GetProperty("text").GetString());
             Assert.Equal(4, annotations[1].GetProperty("dimPoints").GetProperty("linePoint2")[0].GetDouble());
             Assert.Equal("Entry", s.Meta.GetProperty("rhinoNamedViews")[0].GetProperty("name").GetString());
+            Assert.Equal(new[] { 0.0, 30.0, -10.0 }, s.Meta.GetProperty("rhinoNamedViews")[0].GetProperty("direction")
+                .EnumerateArray().Select(d => d.GetDouble()));
             Assert.Equal("rendered", s.Meta.GetProperty("displayMode").GetString());
             Assert.Equal(1, s.Nodes.GetArrayLength());
             Assert.Equal(1, s.Gltf.GetProperty("meshes").GetArrayLength());
