@@ -41,6 +41,7 @@ namespace ByRhinoView.Export
 
         private readonly bool _quantize;
         private readonly Dictionary<int, Transform> _meshDequant = new Dictionary<int, Transform>(); // meshIndex -> dequant transform
+        private bool _wroteQuantized; // any mesh stored with SHORT/BYTE attributes
 
         public GlbBuilder(bool quantize) { _quantize = quantize; }
 
@@ -237,6 +238,7 @@ namespace ByRhinoView.Export
                 attributes["POSITION"] = WriteQuantizedPositions(m, vcount, out dequant);
                 attributes["NORMAL"] = WriteQuantizedNormals(m, vcount, dequant);
                 usedQuant = true;
+                _wroteQuantized = true;
             }
             else
             {
@@ -530,11 +532,13 @@ namespace ByRhinoView.Export
 
         private static void WriteVertex(BinaryWriter bw, Point3d p, double[] min, double[] max)
         {
-            // Positions are narrowed to float. The bounds are tracked from the double values.
-            bw.Write((float)p.X); bw.Write((float)p.Y); bw.Write((float)p.Z);
-            if (p.X < min[0]) min[0] = p.X; if (p.X > max[0]) max[0] = p.X;
-            if (p.Y < min[1]) min[1] = p.Y; if (p.Y > max[1]) max[1] = p.Y;
-            if (p.Z < min[2]) min[2] = p.Z; if (p.Z > max[2]) max[2] = p.Z;
+            // Positions are narrowed to float. The bounds are tracked from the float values, so
+            // they match what is stored.
+            float x = (float)p.X, y = (float)p.Y, z = (float)p.Z;
+            bw.Write(x); bw.Write(y); bw.Write(z);
+            if (x < min[0]) min[0] = x; if (x > max[0]) max[0] = x;
+            if (y < min[1]) min[1] = y; if (y > max[1]) max[1] = y;
+            if (z < min[2]) min[2] = z; if (z > max[2]) max[2] = z;
         }
 
         // Edge node for use as a child of the body node; when the body mesh was
@@ -710,7 +714,7 @@ namespace ByRhinoView.Export
             var used = new List<object>(_materialExtensions);
             // Quantized positions cannot be read without the extension, so it is marked as
             // required as well as used.
-            if (_quantize && _meshDequant.Count > 0)
+            if (_quantize && _wroteQuantized)
             {
                 used.Add("KHR_mesh_quantization");
                 root["extensionsRequired"] = new List<object> { "KHR_mesh_quantization" };

@@ -720,7 +720,7 @@ internal sealed class EnvironmentExporter
             // supply the rotation.
             if (r == 0.0)
                 continue;
-            return ToViewer(AsDegrees(r));
+            return ToViewer(r);
         }
         // Nothing could be read at all: say so, and list what the environment carries.
         if (!seen)
@@ -742,7 +742,7 @@ internal sealed class EnvironmentExporter
             foreach (RenderContent node in new RenderContent[] { env, texture })
             {
                 if (node != null && TryParameter(node, name, out var value))
-                    yield return value;
+                    yield return AsDegrees(value);
             }
         }
 
@@ -752,7 +752,8 @@ internal sealed class EnvironmentExporter
         catch { rotated = false; }
         if (rotated)
         {
-            // Z is tried before Y and X, matching the order used for vector parameters.
+            // Z is tried before Y and X, matching the order used for vector parameters. The
+            // texture's own rotation is already in degrees.
             yield return rot.Z;
             yield return rot.Y;
             yield return rot.X;

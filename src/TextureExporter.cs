@@ -106,7 +106,7 @@ namespace ByRhinoView.Export
 
                 // Used only for the log message; "(no file name)" appears when neither hint names
                 // a file.
-                var missing = Path.GetFileName(full ?? relative ?? "");
+                var missing = Path.GetFileName(!string.IsNullOrEmpty(full) ? full : relative ?? "");
                 RhinoApp.WriteLine("[byRhinoView] texture not found, exporting untextured: " +
                                    (!string.IsNullOrEmpty(missing) ? missing : "(no file name)"));
             }
