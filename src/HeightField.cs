@@ -17,54 +17,54 @@ namespace ByRhinoView.Export
     /// </summary>
     private const double WantedCoverage = 0.10;
 
-    public static byte[] ToNormalRgb(float[] height, int width, int height_, double strength)
+    public static byte[] ToNormalRgb(float[] heights, int width, int height, double strength)
     {
-      if (height == null || width <= 0 || height_ <= 0) return null;
-      // Input shorter than width*height_ samples is rejected rather than read out of range.
-      if (height.Length < width * height_) return null;
+      if (heights == null || width <= 0 || height <= 0) return null;
+      // Input shorter than width*height samples is rejected rather than read out of range.
+      if (heights.Length < width * height) return null;
 
       byte[] best = null;
       foreach (int radius in Radii)
       {
         // Radius 1 always runs; larger radii stop once the diameter reaches the shorter side, e.g.
         // a 30-pixel side allows radius 8 (16 < 30) but not 16 (32 >= 30).
-        if (radius > 1 && radius * 2 >= Math.Min(width, height_)) break;
-        best = Derive(height, width, height_, strength, radius);
+        if (radius > 1 && radius * 2 >= Math.Min(width, height)) break;
+        best = Derive(heights, width, height, strength, radius);
         if (ReliefCoverage(best) >= WantedCoverage) break;
       }
       return best;
     }
 
-    private static byte[] Derive(float[] height, int width, int height_, double strength, int radius)
+    private static byte[] Derive(float[] heights, int width, int height, double strength, int radius)
     {
-      var out_ = new byte[width * height_ * 3];
-      for (int y = 0; y < height_; y++)
+      var rgb = new byte[width * height * 3];
+      for (int y = 0; y < height; y++)
       {
-        int yUp = Wrap(y - radius, height_), yDown = Wrap(y + radius, height_);
+        int yUp = Wrap(y - radius, height), yDown = Wrap(y + radius, height);
         for (int x = 0; x < width; x++)
         {
           int xLeft = Wrap(x - radius, width), xRight = Wrap(x + radius, width);
 
           // Central difference, wrapped, so the seam of a tiling texture does
           // not read as a crack in the lit surface.
-          double dHdX = (height[y * width + xRight] - height[y * width + xLeft]) * 0.5;
-          double dHdZ = (height[yDown * width + x] - height[yUp * width + x]) * 0.5;
+          double dHdX = (heights[y * width + xRight] - heights[y * width + xLeft]) * 0.5;
+          double dHdY = (heights[yDown * width + x] - heights[yUp * width + x]) * 0.5;
 
           // X is negated so rising height to the right tilts the normal left; nz = 1 keeps the
           // vector pointing out of the surface before scaling.
-          double nx = -dHdX * strength, ny = dHdZ * strength, nz = 1.0;
+          double nx = -dHdX * strength, ny = dHdY * strength, nz = 1.0;
           double mag = Math.Sqrt(nx * nx + ny * ny + nz * nz);
           // With nz fixed at 1 the magnitude is at least 1, so this only catches NaN-free
           // degenerate cases and keeps the division defined.
           if (mag <= 0.0) { nx = 0; ny = 0; nz = 1; mag = 1; }
 
           int o = (y * width + x) * 3;
-          out_[o] = Encode(nx / mag);
-          out_[o + 1] = Encode(ny / mag);
-          out_[o + 2] = Encode(nz / mag);
+          rgb[o] = Encode(nx / mag);
+          rgb[o + 1] = Encode(ny / mag);
+          rgb[o + 2] = Encode(nz / mag);
         }
       }
-      return out_;
+      return rgb;
     }
 
     // Share of pixels whose normal leans away from flat (128,128) by more than
