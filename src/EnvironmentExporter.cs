@@ -378,7 +378,7 @@ internal sealed class EnvironmentExporter
                     // restore.
                     owner = env ?? (RenderContent)texture;
                     owner.BeginChange(RenderContent.ChangeContexts.Ignore);
-                    if (!((RenderContent)texture).SetParameter(restoreKey, projection))
+                    if (!texture.SetParameter(restoreKey, projection))
                     {
                         // A rejected SetParameter closes the change at once and clears owner, so
                         // the finally block neither restores nor ends it twice.
@@ -432,7 +432,7 @@ internal sealed class EnvironmentExporter
             {
                 // Restore comes before EndChange so the whole round trip lands within one change
                 // bracket.
-                try { ((RenderContent)texture).SetParameter(restoreKey, restoreValue); }
+                try { texture.SetParameter(restoreKey, restoreValue); }
                 catch { /* best effort */ }
                 try { owner.EndChange(); }
                 catch { /* best effort */ }
@@ -582,7 +582,7 @@ internal sealed class EnvironmentExporter
         finally
         {
             evaluator?.Dispose();
-            (texture as RenderContent)?.Dispose();
+            texture?.Dispose();
         }
     }
 

@@ -428,9 +428,9 @@ namespace ByRhinoView.Export
                     if (!f.IsTriangle) continue;
                     if (use32)
                     {
-                        bw.Write((uint)(int)f.A);
-                        bw.Write((uint)(int)f.B);
-                        bw.Write((uint)(int)f.C);
+                        bw.Write((uint)f.A);
+                        bw.Write((uint)f.B);
+                        bw.Write((uint)f.C);
                     }
                     else
                     {
@@ -684,7 +684,7 @@ namespace ByRhinoView.Export
             // exactly one accessor.
             if (byteStride > 0)
             {
-                var bv = (_bufferViews[bufferView] as Dictionary<string, object>);
+                var bv = _bufferViews[bufferView] as Dictionary<string, object>;
                 if (bv != null) bv["byteStride"] = byteStride;
             }
             return _accessors.Count - 1;

@@ -690,7 +690,6 @@ namespace ByRhinoView.Export
             {
                 if (!HasMeshModifiers(obj)) return null;
 
-                var Incomplete = INCOMPLETE_FLAG;
                 var flags = (RenderMeshProvider.Flags)0;
                 List<Mesh> kept = null;
                 long keptFaces = 0;
@@ -720,7 +719,7 @@ namespace ByRhinoView.Export
                             var xf = inst.Transform;
                             // The instance transform is baked into the copy, so callers never see
                             // per-instance transforms.
-                            if (!xf.IsIdentity) dup.Transform(inst.Transform);
+                            if (!xf.IsIdentity) dup.Transform(xf);
                             keptFaces += dup.Faces.Count;
                             kept.Add(dup);
                         }
@@ -728,7 +727,7 @@ namespace ByRhinoView.Export
 
                     // Retry until the provider no longer reports the meshes
                     // as incomplete.
-                    if ((flags & Incomplete) == 0) break;
+                    if ((flags & INCOMPLETE_FLAG) == 0) break;
 
                     // Past the wait budget, export whatever came back last.
                     if (sw.ElapsedMilliseconds >= MODIFIER_TIMEOUT_MS) { ModifiersTimedOut++; break; }
@@ -755,7 +754,7 @@ namespace ByRhinoView.Export
                     if (bases != null) foreach (var b in bases) if (b != null) baseFaces += b.Faces.Count;
                 }
                 catch { }
-                ModifierDetails.Add($"{(string.IsNullOrEmpty(obj.Attributes.Name) ? obj.ObjectType.ToString() : obj.Attributes.Name)}: {kept.Count} instance(s), {baseFaces:N0} -> {keptFaces:N0} faces{(sw.ElapsedMilliseconds > 100 ? $", waited {sw.ElapsedMilliseconds / 1000.0:0.0}s" : "")}{((flags & Incomplete) != 0 ? " — GAVE UP, still incomplete" : "")}");
+                ModifierDetails.Add($"{(string.IsNullOrEmpty(obj.Attributes.Name) ? obj.ObjectType.ToString() : obj.Attributes.Name)}: {kept.Count} instance(s), {baseFaces:N0} -> {keptFaces:N0} faces{(sw.ElapsedMilliseconds > 100 ? $", waited {sw.ElapsedMilliseconds / 1000.0:0.0}s" : "")}{((flags & INCOMPLETE_FLAG) != 0 ? " — GAVE UP, still incomplete" : "")}");
                 return kept;
             }
             catch (Exception e)
@@ -1340,9 +1339,7 @@ namespace ByRhinoView.Export
 
         object AttributesExtras(RhinoObject obj, bool isIdefMember)
         {
-            var attrs = AttributesDict(obj, isIdefMember);
-            var extras = new Dictionary<string, object> { ["attributes"] = attrs };
-            return extras;
+            return new Dictionary<string, object> { ["attributes"] = AttributesDict(obj, isIdefMember) };
         }
 
         Dictionary<string, object> AttributesDict(RhinoObject obj, bool isIdefMember)
@@ -1550,12 +1547,7 @@ namespace ByRhinoView.Export
 
         int BaseColorTexture(Material mat)
         {
-            foreach (var tt in new[] { TextureType.Bitmap })
-            {
-                int ti = TextureIndex(mat, tt);
-                if (ti >= 0) return ti;
-            }
-            return -1;
+            return TextureIndex(mat, TextureType.Bitmap);
         }
 
         /// <summary>
@@ -1612,9 +1604,8 @@ namespace ByRhinoView.Export
                         $"relief on {relief * 100:0.#}% of the map, amount {amt:0.##}");
 
                 // The baked PNG takes its wrap modes from the bump texture slot it replaced.
-                var btex = mat.GetTexture(TextureType.Bump);
-                bool repeatS = btex.WrapU == TextureUvwWrapping.Repeat;
-                bool repeatT = btex.WrapV == TextureUvwWrapping.Repeat;
+                bool repeatS = tex.WrapU == TextureUvwWrapping.Repeat;
+                bool repeatT = tex.WrapV == TextureUvwWrapping.Repeat;
                 return _glb.AddTexture(png, "image/png", repeatS, repeatT);
             }
             catch (Exception e)
@@ -1731,8 +1722,7 @@ namespace ByRhinoView.Export
             {
                 try
                 {
-                    var bc = pbr.BaseColor;
-                    return bc.AsSystemColor();
+                    return pbr.BaseColor.AsSystemColor();
                 }
                 catch { }
             }
