@@ -763,7 +763,7 @@ internal sealed class EnvironmentExporter
     private static double AsDegrees(double raw)
     {
         // A value within ±2π is taken as radians; anything larger is already degrees.
-        return Math.Abs(raw) <= 2 * Math.PI ? raw * ROTATION_OFFSET / Math.PI : raw;
+        return Math.Abs(raw) <= 2 * Math.PI ? raw * 180.0 / Math.PI : raw;
     }
 
     private static bool TryParameter(RenderContent content, string name, out double value)

@@ -88,10 +88,9 @@ internal sealed class ExportOptions
         opts.MergeByMaterial = settings.GetBool(KEY_MERGE, false);
         opts.MaxTextureSize = settings.GetInteger(KEY_TEXSIZE, 2048);
         opts.IncludeEnvironment = settings.GetBool(KEY_ENVIRONMENT, true);
-        // The fallback 1024 is cast straight to EnvironmentSize, so it has to match the numeric
-        // value of one of the members for the stored default to line up with the dropdown; a value
-        // with no match falls back to the first dropdown entry when the dialog opens.
-        opts.EnvironmentSize = (EnvironmentSize)settings.GetInteger(KEY_ENVSIZE, 1024);
+        // The stored integer is cast straight to EnvironmentSize; a value that matches no member
+        // falls back to the first dropdown entry when the dialog opens.
+        opts.EnvironmentSize = (EnvironmentSize)settings.GetInteger(KEY_ENVSIZE, (int)EnvironmentSize.Medium);
         opts.Quantize = settings.GetBool(KEY_QUANTIZE, true);
         opts.CheckShellUpdates = settings.GetBool(KEY_CHECKUPDATES, true);
         opts.HideFileMenu = settings.GetBool(KEY_HIDEFILE, false);
@@ -276,9 +275,9 @@ internal sealed class ExportOptions
             var ok = new Button { Text = LOC.STR("OK") };
             ok.Click += (s, e) =>
             {
-                // A missing selection maps to 1, the second dropdown entry, which is the document
-                // meshing setting.
-                opts.Quality = (MeshQuality)(quality.SelectedIndex < 0 ? 1 : quality.SelectedIndex);
+                // A missing selection maps to Default, the second dropdown entry, which is the
+                // document meshing setting.
+                opts.Quality = (MeshQuality)(quality.SelectedIndex < 0 ? (int)MeshQuality.Default : quality.SelectedIndex);
                 // An undetermined checkbox state counts as on for options that are on by default,
                 // and as off for the others.
                 opts.IncludeCurves = curves.Checked ?? true;

@@ -67,7 +67,7 @@ namespace ByRhinoView.Export
             get
             {
                 var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-                return Path.Combine(Path.Combine(appData, "byRhinoView"), "viewer-shell.html");
+                return Path.Combine(Path.Combine(appData, "byRhinoView"), HtmlPackageWriter.SHELL_FILENAME);
             }
         }
 
@@ -83,7 +83,7 @@ namespace ByRhinoView.Export
                 {
                     var dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                     if (string.IsNullOrEmpty(dir)) return null;
-                    var p = Path.Combine(dir, "viewer-shell.html");
+                    var p = Path.Combine(dir, HtmlPackageWriter.SHELL_FILENAME);
                     return File.Exists(p) ? p : null;
                 }
                 catch { return null; }
@@ -174,7 +174,7 @@ namespace ByRhinoView.Export
             {
                 // The timestamp is stored as round-trip "o" text. A missing, blank or unparseable
                 // value means the check goes ahead.
-                var last = settings?.GetString("LastShellCheckUtc", "") ?? "";
+                var last = settings?.GetString(ExportOptions.KEY_LAST_SHELL_CHECK, "") ?? "";
                 if (DateTime.TryParse(last, null, System.Globalization.DateTimeStyles.RoundtripKind, out var when)
                     && DateTime.UtcNow - when < TimeSpan.FromDays(1)) return;
             }
@@ -189,7 +189,7 @@ namespace ByRhinoView.Export
             var ok = TryFetch(out var content, out var remoteVer);
             // The time is recorded after the fetch whether it succeeded or not, so an offline
             // machine retries only once a day.
-            try { settings?.SetString("LastShellCheckUtc", DateTime.UtcNow.ToString("o")); } catch { }
+            try { settings?.SetString(ExportOptions.KEY_LAST_SHELL_CHECK, DateTime.UtcNow.ToString("o")); } catch { }
 
             if (!ok) return;
             // When the current version is unknown, any fetched version is offered. An equal or
