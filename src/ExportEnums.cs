@@ -6,5 +6,5 @@ namespace ByRhinoView.Export;
 //   Quality = fine meshes, largest file.
 internal enum MeshQuality { Fast = 0, Default = 1, Quality = 2 }
 
-// Long-side cap for exported texture images.
+// Width of the exported environment image, its height half of it; Original keeps the source size.
 internal enum EnvironmentSize { Original = 0, Small = 512, Medium = 1024, Large = 2048 }

@@ -906,14 +906,14 @@ namespace ByRhinoView.Export
             finally { if (owned) brep?.Dispose(); }
         }
 
+        static readonly double[] EDGE_ANGLE_SAMPLES = { 0.25, 0.5, 0.75 };
+
         /// <summary>
         /// Angle in degrees between the normals of the two faces an edge
         /// joins, sampled at several points along the edge with the largest
         /// kept. Open edges and unmeasurable ones report
         /// <see cref="NAKED_EDGE_ANGLE"/>; smooth edges report 0.
         /// </summary>
-        static readonly double[] EDGE_ANGLE_SAMPLES = { 0.25, 0.5, 0.75 };
-
         float DihedralAngleOf(Brep brep, BrepEdge edge)
         {
             try

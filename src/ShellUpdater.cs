@@ -196,11 +196,11 @@ namespace ByRhinoView.Export
             // older remote version is never offered.
             if (curVer != null && remoteVer <= curVer) return;
 
-            // An empty version string is shown as "unknown" rather than as a blank.
-            var current_s = (curVer?.ToString() ?? "") is string s && s.Length > 0 ? s : "unknown";
+            // A shell without a readable version is shown as "unknown" rather than as a blank.
+            var installed = curVer?.ToString() ?? "unknown";
             var ask =
                 $"A newer byRhinoView viewer is available.\r\n\r\n" +
-                $"Installed: {current_s}\r\nAvailable: {remoteVer}\r\n\r\n" +
+                $"Installed: {installed}\r\nAvailable: {remoteVer}\r\n\r\n" +
                 "HTML packages embed the viewer, so updating means the packages you create " +
                 "from now on use the newer one.\r\n\r\nDownload it now?";
             if (Dialogs.ShowMessage(ask, "byRhinoView viewer update",
