@@ -714,7 +714,7 @@ namespace ByRhinoView.Export
             var used = new List<object>(_materialExtensions);
             // Quantized positions cannot be read without the extension, so it is marked as
             // required as well as used.
-            if (_quantize && _wroteQuantized)
+            if (_wroteQuantized)
             {
                 used.Add("KHR_mesh_quantization");
                 root["extensionsRequired"] = new List<object> { "KHR_mesh_quantization" };
