@@ -136,10 +136,16 @@ namespace ByRhinoView.Export.Tests
         public JsonElement Primitive(JsonElement node) =>
             Gltf.GetProperty("meshes")[node.GetProperty("mesh").GetInt32()].GetProperty("primitives")[0];
 
+        /// <summary>The material of a node's first primitive.</summary>
+        public JsonElement Material(string node) =>
+            Gltf.GetProperty("materials")[Primitive(Node(node)).GetProperty("material").GetInt32()];
+
         /// <summary>Raw bytes of an accessor's buffer view.</summary>
-        public ReadOnlySpan<byte> View(int accessor)
+        public ReadOnlySpan<byte> View(int accessor) => BufferView(Accessor(accessor).GetProperty("bufferView").GetInt32());
+
+        public ReadOnlySpan<byte> BufferView(int index)
         {
-            var view = Gltf.GetProperty("bufferViews")[Accessor(accessor).GetProperty("bufferView").GetInt32()];
+            var view = Gltf.GetProperty("bufferViews")[index];
             return Bin.AsSpan(view.GetProperty("byteOffset").GetInt32(), view.GetProperty("byteLength").GetInt32());
         }
 

@@ -62,15 +62,11 @@ namespace ByRhinoView.Export.Tests
             public Session Export() => Host.ExportSession(Doc, s => s.SetBool("IncludeEnvironment", true));
         }
 
-        static JsonElement MaterialOf(Session s, string node) =>
-            s.Gltf.GetProperty("materials")[s.Primitive(s.Node(node)).GetProperty("material").GetInt32()];
-
         static byte[] Image(Session s, JsonElement textureInfo)
         {
             var texture = s.Gltf.GetProperty("textures")[textureInfo.GetProperty("index").GetInt32()];
             var image = s.Gltf.GetProperty("images")[texture.GetProperty("source").GetInt32()];
-            var view = s.Gltf.GetProperty("bufferViews")[image.GetProperty("bufferView").GetInt32()];
-            return s.Bin.AsSpan(view.GetProperty("byteOffset").GetInt32(), view.GetProperty("byteLength").GetInt32()).ToArray();
+            return s.BufferView(image.GetProperty("bufferView").GetInt32()).ToArray();
         }
 
         [Fact]
@@ -91,7 +87,7 @@ namespace ByRhinoView.Export.Tests
 
             var s = scene.Export();
 
-            var material = MaterialOf(s, "Wall");
+            var material = s.Material("Wall");
             var pbr = material.GetProperty("pbrMetallicRoughness");
             Assert.Equal(baseColour, Image(s, pbr.GetProperty("baseColorTexture")));
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, Image(s, material.GetProperty("normalTexture"))[..4]);
@@ -145,10 +141,10 @@ namespace ByRhinoView.Export.Tests
 
             var s = scene.Export();
 
-            var half = MaterialOf(s, "Half").GetProperty("normalTexture");
+            var half = s.Material("Half").GetProperty("normalTexture");
             Assert.Equal(normals, Image(s, half));
             Assert.Equal(0.5, half.GetProperty("scale").GetDouble());
-            Assert.False(MaterialOf(s, "Full").GetProperty("normalTexture").TryGetProperty("scale", out _));
+            Assert.False(s.Material("Full").GetProperty("normalTexture").TryGetProperty("scale", out _));
         }
 
         [Fact]
@@ -162,7 +158,7 @@ namespace ByRhinoView.Export.Tests
 
             var s = scene.Export();
 
-            var pbr = MaterialOf(s, "Matte").GetProperty("pbrMetallicRoughness");
+            var pbr = s.Material("Matte").GetProperty("pbrMetallicRoughness");
             Assert.Equal(rough, Image(s, pbr.GetProperty("metallicRoughnessTexture")));
             Assert.Equal(1.0, pbr.GetProperty("roughnessFactor").GetDouble());
             Assert.Equal(0.0, pbr.GetProperty("metallicFactor").GetDouble());

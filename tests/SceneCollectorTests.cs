@@ -99,11 +99,10 @@ namespace ByRhinoView.Export.Tests
 
             var s = Host.ExportSession(doc);
 
-            var materials = s.Gltf.GetProperty("materials");
-            Assert.Equal(2, materials.GetArrayLength());
-            var metal = materials[s.Primitive(s.Node("Metal")).GetProperty("material").GetInt32()].GetProperty("pbrMetallicRoughness");
+            Assert.Equal(2, s.Gltf.GetProperty("materials").GetArrayLength());
+            var metal = s.Material("Metal").GetProperty("pbrMetallicRoughness");
             Assert.Equal(1.0, metal.GetProperty("metallicFactor").GetDouble());
-            var plain = materials[s.Primitive(s.Node("Plain2")).GetProperty("material").GetInt32()].GetProperty("pbrMetallicRoughness");
+            var plain = s.Material("Plain2").GetProperty("pbrMetallicRoughness");
             Assert.Equal(new[] { 1.0, 0, 0, 1 }, plain.GetProperty("baseColorFactor").EnumerateArray().Select(v => v.GetDouble()));
             Assert.Equal(0.8, plain.GetProperty("roughnessFactor").GetDouble());
             Assert.Contains("1 object(s) had no material", s.Output);
