@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Text;
 using System.Text.Json;
 using Rhino;
@@ -116,20 +118,17 @@ namespace ByRhinoView.Export.Tests
 
         public JsonElement Nodes => Gltf.GetProperty("nodes");
 
+        /// <summary>The nodes with the given name, in node order.</summary>
+        public IEnumerable<JsonElement> Named(string name) =>
+            Nodes.EnumerateArray().Where(n => n.TryGetProperty("name", out var nm) && nm.GetString() == name);
+
         public JsonElement Node(string name)
         {
-            foreach (var n in Nodes.EnumerateArray())
-                if (n.TryGetProperty("name", out var nm) && nm.GetString() == name) return n;
+            foreach (var n in Named(name)) return n;
             throw new Xunit.Sdk.XunitException("no node " + name);
         }
 
-        public int Count(string name)
-        {
-            int c = 0;
-            foreach (var n in Nodes.EnumerateArray())
-                if (n.TryGetProperty("name", out var nm) && nm.GetString() == name) c++;
-            return c;
-        }
+        public int Count(string name) => Named(name).Count();
 
         public JsonElement Accessor(int index) => Gltf.GetProperty("accessors")[index];
 

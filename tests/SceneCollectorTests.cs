@@ -75,7 +75,7 @@ namespace ByRhinoView.Export.Tests
 
             // Two instances share one mesh; each parent carries its placement, the member the nested one.
             Assert.Equal(1, s.Gltf.GetProperty("meshes").GetArrayLength());
-            var parents = s.Nodes.EnumerateArray().Where(n => n.TryGetProperty("name", out var nm) && nm.GetString() == "Outer").ToList();
+            var parents = s.Named("Outer");
             Assert.Equal(new[] { 100.0, 200.0 }, parents.Select(p => Session.Apply(p, 0, 0, 0)[0]));
             var leaf = s.Node("Leaf");
             Assert.True(leaf.GetProperty("extras").GetProperty("attributes").GetProperty("isInstanceDefinitionObject").GetBoolean());
