@@ -11,6 +11,14 @@ namespace ByRhinoView.Export.Tests
         static JsonElement Json(byte[] glb) =>
             JsonDocument.Parse(new ReadOnlyMemory<byte>(glb, 20, (int)BitConverter.ToUInt32(glb, 12))).RootElement;
 
+        /// <summary>A GLB of one root node over the mesh.</summary>
+        static byte[] OneNode(Mesh mesh, bool quantize)
+        {
+            var builder = new GlbBuilder(quantize);
+            builder.AddRoot(builder.AddNode("n", builder.AddMesh(mesh, -1, false), null));
+            return builder.Build("t");
+        }
+
         /// <summary>A strip of n quads: 2n + 2 vertices.</summary>
         static Mesh Strip(int quads)
         {
@@ -23,9 +31,7 @@ namespace ByRhinoView.Export.Tests
         [Fact]
         public void QuantizationStoresShortPositionsUnderADequantizationMatrix()
         {
-            var quantized = new GlbBuilder(true);
-            quantized.AddRoot(quantized.AddNode("q", quantized.AddMesh(Strip(2), -1, false), null));
-            var q = Json(quantized.Build("t"));
+            var q = Json(OneNode(Strip(2), true));
             Assert.Equal(5122, q.GetProperty("accessors")[0].GetProperty("componentType").GetInt32());
             Assert.True(q.GetProperty("accessors")[0].GetProperty("normalized").GetBoolean());
             Assert.Equal("KHR_mesh_quantization", q.GetProperty("extensionsRequired")[0].GetString());
@@ -36,9 +42,7 @@ namespace ByRhinoView.Export.Tests
             var ramp = new Mesh();
             ramp.Vertices.Add(0, 0, 0); ramp.Vertices.Add(10, 0, 1); ramp.Vertices.Add(10, 1, 1); ramp.Vertices.Add(0, 1, 0);
             ramp.Faces.AddFace(0, 1, 2, 3);
-            var sloped = new GlbBuilder(true);
-            sloped.AddRoot(sloped.AddNode("r", sloped.AddMesh(ramp, -1, false), null));
-            var glb = sloped.Build("t");
+            var glb = OneNode(ramp, true);
             var r = Json(glb);
             var normal = r.GetProperty("meshes")[0].GetProperty("primitives")[0].GetProperty("attributes").GetProperty("NORMAL").GetInt32();
             int at = 28 + (int)BitConverter.ToUInt32(glb, 12) + r.GetProperty("bufferViews")[r.GetProperty("accessors")[normal]
@@ -47,9 +51,7 @@ namespace ByRhinoView.Export.Tests
             double nx = (sbyte)glb[at] / matrix[0].GetDouble(), nz = (sbyte)glb[at + 2] / matrix[10].GetDouble();
             Assert.Equal(-0.1, Math.Round(nx / nz, 2));
 
-            var plain = new GlbBuilder(false);
-            plain.AddRoot(plain.AddNode("p", plain.AddMesh(Strip(2), -1, false), null));
-            var p = Json(plain.Build("t"));
+            var p = Json(OneNode(Strip(2), false));
             Assert.Equal(5126, p.GetProperty("accessors")[0].GetProperty("componentType").GetInt32());
             Assert.False(p.TryGetProperty("extensionsUsed", out _));
             Assert.False(p.GetProperty("nodes")[0].TryGetProperty("matrix", out _));
